@@ -1,0 +1,32 @@
+namespace PrintEngine.PipelineTransfer.BMP71
+{
+    public enum COMMAND
+    {
+        SYSTEM_MODE,
+        PRINTER_MODE,
+        QUERY_VERSION,
+        RUN_CHECKDISK,
+        UPGRADE_COPROCESSOR,
+        UPGRADE_PRINTER,
+        FORMAT_DEVICE,
+        VIEW_UNLOCK,
+        SEND_UNLOCK,
+        READ_FILE,
+        VIEW_DIRECTORY,
+        REMOVE_FILE,
+        ADD_FILE,
+        REMOVE_DIRECTORY,
+        CREATE_DIRECTORY,
+        FORMAT_LOW,
+        ESCAPE_HATCH,
+        JUMP,
+        READY,
+        IDENTIFICATION,
+        NOR_FLASH,
+        SYSTEM_TIME,
+        GET_TIME,
+        SET_KEYBOARD,
+        GET_KEYBOARD,
+        NO_COMMAND,
+    };
+}
