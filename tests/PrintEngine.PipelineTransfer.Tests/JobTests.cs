@@ -134,6 +134,7 @@ namespace PrintEngine.PipelineTransfer.Tests
             Assert.True(m_BMP71.Identification(out mode));
             Assert.Equal(2, mode);
             Assert.True(m_BMP71.SetPrinterMode());
+            Assert.Equal(BMP71.COMMAND.PRINTER_MODE, m_BMP71.CurrentCmd);
             Assert.True(m_BMP71.Identification(out mode));
             Assert.Equal(1, mode);
 

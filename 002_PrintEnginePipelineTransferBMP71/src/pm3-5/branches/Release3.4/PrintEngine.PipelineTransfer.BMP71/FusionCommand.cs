@@ -523,6 +523,7 @@ namespace PrintEngine.PipelineTransfer.BMP71
             switch ( m_CurrentDetails.Cmd )
             {
                 case COMMAND.SYSTEM_MODE:
+                case COMMAND.PRINTER_MODE:
                 case COMMAND.QUERY_VERSION:
                 case COMMAND.RUN_CHECKDISK:
                 case COMMAND.UPGRADE_COPROCESSOR:

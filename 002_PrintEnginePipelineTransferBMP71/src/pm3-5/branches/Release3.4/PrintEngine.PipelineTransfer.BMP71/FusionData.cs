@@ -48,7 +48,7 @@ namespace PrintEngine.PipelineTransfer.BMP71
             FusionList.Add( COMMAND.RUN_CHECKDISK, new CommandDetails( COMMAND.RUN_CHECKDISK, "ch", FAIL_OK, 1, 60000, 5000 ) );
             FusionList.Add( COMMAND.SEND_UNLOCK, new CommandDetails( COMMAND.SEND_UNLOCK, "aU", FAIL_OK, 1, 5000, 5000 ) );
             FusionList.Add( COMMAND.SYSTEM_MODE, new CommandDetails( COMMAND.SYSTEM_MODE, "ESCESC1", OK, 1, 2000, 5000 ) );
-            FusionList.Add( COMMAND.PRINTER_MODE, new CommandDetails( COMMAND.SYSTEM_MODE, "ESCESC0", OK, 1, 2000, 5000 ) );
+            FusionList.Add( COMMAND.PRINTER_MODE, new CommandDetails( COMMAND.PRINTER_MODE, "ESCESC0", OK, 1, 2000, 5000 ) );
             FusionList.Add( COMMAND.UPGRADE_COPROCESSOR, new CommandDetails( COMMAND.UPGRADE_COPROCESSOR, "uC", FAIL_OK, 1, 10000, 5000 ) );
             FusionList.Add( COMMAND.UPGRADE_PRINTER, new CommandDetails( COMMAND.UPGRADE_PRINTER, "uF", FAIL_OK, 1, 60000, 5000 ) );
             FusionList.Add( COMMAND.VIEW_DIRECTORY, new CommandDetails(COMMAND.VIEW_DIRECTORY, @"ls", FAIL_OK, -1, 5000, 5000));
