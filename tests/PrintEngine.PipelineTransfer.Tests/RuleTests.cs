@@ -3,6 +3,7 @@
 using System;
 using System.IO;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using PrintEngine.PipelineTransfer.BMP51;
 using PrintEngine.PipelineTransfer.BMP71;
 using Printer;
@@ -75,7 +76,7 @@ namespace PrintEngine.PipelineTransfer.Tests
         }
 
         [Fact]
-        public void APrinterThatDoesNotAnswerTimesOutAndStaysOpen()
+        public void ASilentPrinterTimesOutAndAHangUpDuringTheReadClosesThePipe()
         {
             String port = Path.Combine(m_Folder, "silent.sock");
             using (Socket listener = new Socket(AddressFamily.Unix, SocketType.Seqpacket, ProtocolType.Unspecified))
@@ -84,10 +85,18 @@ namespace PrintEngine.PipelineTransfer.Tests
                 listener.Listen(1);
                 FusionCommand printer = new FusionCommand(port);
                 Assert.True(printer.Open());
+                Socket connection = listener.Accept();
                 Assert.False(printer.Identification(out int mode));
                 Assert.Equal(ErrorCode.ERR_PIPELINE_READ_TIMEOUT, printer.LastError);
                 Assert.True(printer.Opened);
-                printer.Close();
+
+                Task<bool> identification = Task.Run(() => printer.Identification(out int _));
+                connection.Receive(new byte[4096]);
+                connection.Receive(new byte[4096]);
+                connection.Dispose();
+                Assert.False(identification.Result);
+                Assert.Equal(ErrorCode.ERR_PIPELINE_LOST, printer.LastError);
+                Assert.False(printer.Opened);
             }
         }
     }
