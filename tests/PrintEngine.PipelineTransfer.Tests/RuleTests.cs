@@ -76,7 +76,7 @@ namespace PrintEngine.PipelineTransfer.Tests
         }
 
         [Fact]
-        public void ASilentPrinterTimesOutAndAHangUpDuringTheReadClosesThePipe()
+        public async Task ASilentPrinterTimesOutAndAHangUpDuringTheReadClosesThePipe()
         {
             String port = Path.Combine(m_Folder, "silent.sock");
             using (Socket listener = new Socket(AddressFamily.Unix, SocketType.Seqpacket, ProtocolType.Unspecified))
@@ -94,7 +94,7 @@ namespace PrintEngine.PipelineTransfer.Tests
                 connection.Receive(new byte[4096]);
                 connection.Receive(new byte[4096]);
                 connection.Dispose();
-                Assert.False(identification.Result);
+                Assert.False(await identification);
                 Assert.Equal(ErrorCode.ERR_PIPELINE_LOST, printer.LastError);
                 Assert.False(printer.Opened);
             }
