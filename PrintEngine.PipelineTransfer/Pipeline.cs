@@ -192,10 +192,11 @@ namespace PrintEngine.PipelineTransfer
         public Packet[] Read(Int32 numBytes, String conditions)
         {
             List<Packet> packets = new List<Packet>();
+            byte[] buffer = new byte[MAX_MESSAGE];
             int total = 0;
             while (total < numBytes)
             {
-                Packet packet = Receive();
+                Packet packet = Receive(buffer);
                 packets.Add(packet);
                 if (!packet.Success)
                 {
@@ -221,8 +222,7 @@ namespace PrintEngine.PipelineTransfer
         {
             if (!Opened)
             {
-                LastError = ErrorCode.ERR_PIPELINE_WRITE_FAILED;
-                LastWin32ErrorCode = 0;
+                RecordError(ErrorCode.ERR_PIPELINE_WRITE_FAILED, null);
                 return false;
             }
 
@@ -245,11 +245,10 @@ namespace PrintEngine.PipelineTransfer
         }
 
         /// <summary>
-        /// Receives one message
+        /// Receives one message into buffer
         /// </summary>
-        private Packet Receive()
+        private Packet Receive(byte[] buffer)
         {
-            byte[] buffer = new byte[MAX_MESSAGE];
             try
             {
                 m_Socket.ReceiveTimeout = ReadTimeout;
@@ -259,8 +258,7 @@ namespace PrintEngine.PipelineTransfer
                     return new Packet(buffer, count, true);
                 }
 
-                LastError = ErrorCode.ERR_PIPELINE_LOST;
-                LastWin32ErrorCode = 0;
+                RecordError(ErrorCode.ERR_PIPELINE_LOST, null);
                 Close();
             }
             catch (SocketException e) when (e.SocketErrorCode == SocketError.TimedOut)
@@ -277,7 +275,7 @@ namespace PrintEngine.PipelineTransfer
         }
 
         /// <summary>
-        /// Records error with the native error code of e
+        /// Records error with the native error code of e, or 0 when e is no SocketException
         /// </summary>
         private void RecordError(ErrorCode error, Exception e)
         {
