@@ -249,6 +249,12 @@ namespace PrintEngine.PipelineTransfer
         /// </summary>
         private Packet Receive(byte[] buffer)
         {
+            if (!Opened)
+            {
+                RecordError(ErrorCode.ERR_PIPELINE_LOST, null);
+                return new Packet(buffer, 0, false);
+            }
+
             try
             {
                 m_Socket.ReceiveTimeout = ReadTimeout;

@@ -50,6 +50,10 @@ namespace PrintEngine.PipelineTransfer.Tests
                 Assert.False(printer.Jump(0));
                 Assert.Equal(ErrorCode.ERR_PIPELINE_WRITE_FAILED, printer.LastError);
             }
+
+            Pipeline pipeline = new Pipeline(port, "none");
+            Assert.False(Assert.Single(pipeline.Read(4)).Success);
+            Assert.Equal(ErrorCode.ERR_PIPELINE_LOST, pipeline.LastError);
         }
 
         [Fact]
