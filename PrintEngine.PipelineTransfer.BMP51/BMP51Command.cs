@@ -723,9 +723,9 @@ namespace PrintEngine.PipelineTransfer.BMP51
             }
 
             // System emits time data as if it were in 2000
-            DateTime referecnce = new DateTime(2000, 1, 1, 0, 0, 0, 0, DateTimeKind.Local);
+            DateTime reference = new DateTime(2000, 1, 1, 0, 0, 0, 0, DateTimeKind.Local);
 
-            TimeSpan span = DateTime.Now - referecnce;
+            TimeSpan span = DateTime.Now - reference;
 
             // Printer counts from one day before 2000, so add ONE_DAY to the seconds
             return GetPipelineData(BinaryConverter.ConvertUIntToBinaryLeastSig(((UInt32)span.TotalSeconds + ONE_DAY)), out packets);

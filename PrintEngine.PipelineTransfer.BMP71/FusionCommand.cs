@@ -155,7 +155,7 @@ namespace PrintEngine.PipelineTransfer.BMP71
                     return false;
                 }
 
-                pList = m_Pipeline.Read( m_CurrentDetails.NumBytesToRead, m_CurrentDetails.Conitions );
+                pList = m_Pipeline.Read( m_CurrentDetails.NumBytesToRead, m_CurrentDetails.Conditions );
                 success = ValidData( pList );
             }
             return success;
@@ -199,7 +199,7 @@ namespace PrintEngine.PipelineTransfer.BMP71
                 }
 
                 Trace.TraceInformation( "Finished writing file stream. About to read pList to validate." );
-                pList = m_Pipeline.Read( m_CurrentDetails.NumBytesToRead, m_CurrentDetails.Conitions );
+                pList = m_Pipeline.Read( m_CurrentDetails.NumBytesToRead, m_CurrentDetails.Conditions );
                 success = ValidData( pList );
             }
 
@@ -424,7 +424,7 @@ namespace PrintEngine.PipelineTransfer.BMP71
                     return false;
                 }
 
-                pList = m_Pipeline.Read( m_CurrentDetails.NumBytesToRead, m_CurrentDetails.Conitions );
+                pList = m_Pipeline.Read( m_CurrentDetails.NumBytesToRead, m_CurrentDetails.Conditions );
                 success = ValidData( pList );
             }
             return success;
@@ -582,17 +582,17 @@ namespace PrintEngine.PipelineTransfer.BMP71
                     m_Pipeline.ReadTimeout = m_CurrentDetails.ReadTimeout;
                     if ( -1 == m_CurrentDetails.NumBytesToRead )
                     {
-                        packets = m_Pipeline.Read( m_CurrentDetails.Conitions );
+                        packets = m_Pipeline.Read( m_CurrentDetails.Conditions );
                     }
                     else
                     {
-                        if ( m_CurrentDetails.Conitions == string.Empty )
+                        if ( m_CurrentDetails.Conditions == string.Empty )
                         {
                             packets = m_Pipeline.Read( m_CurrentDetails.NumBytesToRead );
                         }
                         else
                         {
-                            packets = m_Pipeline.Read( m_CurrentDetails.NumBytesToRead, m_CurrentDetails.Conitions );
+                            packets = m_Pipeline.Read( m_CurrentDetails.NumBytesToRead, m_CurrentDetails.Conditions );
                         }
                     }
                     success = ValidData( packets );

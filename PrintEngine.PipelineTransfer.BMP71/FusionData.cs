@@ -8,7 +8,7 @@ namespace PrintEngine.PipelineTransfer.BMP71
     {
         public COMMAND Cmd;
         public string StringCmd;
-        public string Conitions;
+        public string Conditions;
         public int NumBytesToRead;
         public int ReadTimeout;
         public int WriteTimeout;
@@ -17,7 +17,7 @@ namespace PrintEngine.PipelineTransfer.BMP71
         {
             Cmd = cmd;
             StringCmd = strCmd;
-            Conitions = strCondition;
+            Conditions = strCondition;
             NumBytesToRead = bytesToRead;
             ReadTimeout = readTimeout;
             WriteTimeout = writeTimeout;
