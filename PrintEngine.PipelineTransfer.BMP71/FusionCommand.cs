@@ -353,7 +353,7 @@ namespace PrintEngine.PipelineTransfer.BMP71
             }
             catch
             {
-                LastError = ErrorCode.INVALID_DATA_RESPONSE;
+                LastError = ErrorCode.ERR_PIPELINE_INVALID_DATA;
                 LastWin32ErrorCode = 0;
                 return false;
             }
@@ -558,7 +558,7 @@ namespace PrintEngine.PipelineTransfer.BMP71
 
             if ( false == valid )
             {
-                LastError = ErrorCode.INVALID_DATA_RESPONSE;
+                LastError = ErrorCode.ERR_PIPELINE_INVALID_DATA;
                 LastWin32ErrorCode = 0;
             }
             return valid;

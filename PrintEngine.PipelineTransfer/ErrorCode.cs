@@ -37,10 +37,5 @@ namespace PrintEngine.PipelineTransfer
         /// The printer's answer was not the one expected
         /// </summary>
         ERR_PIPELINE_INVALID_DATA,
-
-        /// <summary>
-        /// Name of ERR_PIPELINE_INVALID_DATA used by the BMP71 commands
-        /// </summary>
-        INVALID_DATA_RESPONSE = ERR_PIPELINE_INVALID_DATA,
     }
 }
