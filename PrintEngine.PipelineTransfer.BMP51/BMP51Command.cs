@@ -203,7 +203,7 @@ namespace PrintEngine.PipelineTransfer.BMP51
                 foreach (Packet p in packets)
                 {
                     String strPacket = Encoding.ASCII.GetString(p.Buffer);
-                    if ((strPacket != ",") && (strPacket != Convert.ToChar(0x01).ToString()))
+                    if ((strPacket != ",") && (strPacket != Convert.ToChar(VALID_DATA).ToString()))
                     {
                         verList.Add(strPacket);
                     }

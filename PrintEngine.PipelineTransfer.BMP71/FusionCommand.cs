@@ -114,7 +114,7 @@ namespace PrintEngine.PipelineTransfer.BMP71
                 foreach ( Packet packet in pList )
                 {
                     temp = System.Text.Encoding.ASCII.GetString( packet.Buffer );
-                    if ( temp != "," && temp != System.Convert.ToChar( 1 ).ToString() )
+                    if ( temp != "," && temp != System.Convert.ToChar( VALID_DATA ).ToString() )
                     {
                         tList.Add( temp );
                     }
